@@ -5,9 +5,11 @@ using System.Net.Sockets;
 namespace SoFMaxxAudioInstall.Tests;
 
 /// <summary>The Download job: recovery zip over HTTP, its single image, and the firmware out of ROOT-A.</summary>
-public class DownloadTests
+public sealed class DownloadTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void DownloadsUnpacksAndExtractsTheBoardsFirmware()
@@ -22,7 +24,8 @@ public class DownloadTests
         });
         var cfg = new PlatformConfig
         {
-            CrosPath = "chromeos_volteer_recovery.bin", SofIntermediatePath = "lindar", SofFwName = "sof-tgl",
+            CrosPath = "chromeos_16433.65.0_volteer_recovery_stable-channel_VolteerMPKeys-v13.bin",
+            SofIntermediatePath = "lindar", SofFwName = "sof-tgl",
         };
         var served = Path.Combine(_dir, "served.zip");
         Images.Gpt(Path.Combine(_dir, cfg.CrosPath), state, root);

@@ -26,7 +26,10 @@ internal static class Images
         var error = mke2fs.StandardError.ReadToEnd();
         mke2fs.WaitForExit();
         Assert.True(mke2fs.ExitCode == 0, error);
-        return File.ReadAllBytes(image);
+        var bytes = File.ReadAllBytes(image);
+        Directory.Delete(root, true);
+        File.Delete(image);
+        return bytes;
     }
 
     /// <summary>Writes a GPT disk whose partitions hold the given file systems in order.</summary>

@@ -8,11 +8,16 @@ public sealed class InstallTests : IDisposable
 {
     private const string Drivers = @"C:\Windows\System32\DRIVERS\";
     private readonly string _previous = Directory.GetCurrentDirectory();
+    private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     private readonly MaxxAudioInstaller _installer = new();
 
-    public InstallTests() => Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+    public InstallTests() => Directory.SetCurrentDirectory(_dir);
 
-    public void Dispose() => Directory.SetCurrentDirectory(_previous);
+    public void Dispose()
+    {
+        Directory.SetCurrentDirectory(_previous);
+        Directory.Delete(_dir, true);
+    }
 
     [Fact]
     public void InstallsTheBoardFolderAndUninstallRemovesItTwice()
