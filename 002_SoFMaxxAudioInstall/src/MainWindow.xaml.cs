@@ -371,7 +371,7 @@ namespace SoFMaxxAudioInstall
                 Visibility.Visible;
 
             _downloadButtonFadeStoryboard.Stop();
-            _downloadButtonFadeStoryboard.Begin();
+            _downloadButtonFadeStoryboard.Begin(mainGrid);
 
             extractZipWork =
                 new BackgroundWorker();
