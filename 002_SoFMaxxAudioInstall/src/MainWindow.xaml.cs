@@ -103,7 +103,7 @@ namespace SoFMaxxAudioInstall
             return File.Exists(path);
         }
 
-        private void i(string text)
+        private void setStatus(string text)
         {
             base.Dispatcher.BeginInvoke(
                 new Action(() =>
@@ -391,7 +391,7 @@ namespace SoFMaxxAudioInstall
 
                         if (!File.Exists(rz))
                         {
-                            i("Downloading Chrome OS...");
+                            setStatus("Downloading Chrome OS...");
 
                             _fetcher.EnsureZipDownloaded(
                                 _cfg.CrosURL,
@@ -400,7 +400,7 @@ namespace SoFMaxxAudioInstall
 
                         if (!File.Exists(rb))
                         {
-                            i("Extracting Chrome OS...");
+                            setStatus("Extracting Chrome OS...");
 
                             _fetcher.ExtractSingleEntryZipToBin(
                                 rz,
@@ -416,7 +416,7 @@ namespace SoFMaxxAudioInstall
                             }
                         }
 
-                        i("Extracting firmware from image...");
+                        setStatus("Extracting firmware from image...");
 
                         new ChromeOsMaxxAudioExtractor(
                                 _cfg.IsKbl,
