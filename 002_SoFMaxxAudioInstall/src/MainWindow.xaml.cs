@@ -22,7 +22,7 @@ namespace SoFMaxxAudioInstall
         private PlatformConfig _cfg;
 
         private readonly Storyboard
-            _downloadButtonFadeStoryboard;
+            _progressBarFadeInStoryboard;
 
         private BackgroundWorker extractZipWork;
 
@@ -30,7 +30,7 @@ namespace SoFMaxxAudioInstall
         {
             InitializeComponent();
 
-            _downloadButtonFadeStoryboard =
+            _progressBarFadeInStoryboard =
                 (Storyboard)mainGrid.Resources
                     ["ProgressBarFadeInStoryboard"];
 
@@ -370,8 +370,8 @@ namespace SoFMaxxAudioInstall
             progressBar.Visibility =
                 Visibility.Visible;
 
-            _downloadButtonFadeStoryboard.Stop();
-            _downloadButtonFadeStoryboard.Begin(mainGrid);
+            _progressBarFadeInStoryboard.Stop();
+            _progressBarFadeInStoryboard.Begin(mainGrid);
 
             extractZipWork =
                 new BackgroundWorker();
