@@ -197,17 +197,17 @@ namespace SoFMaxxAudioInstall
             isModelSupported.Source =
                 okImg();
 
-            var rz = cwd(
+            var recoveryZip = cwd(
                 _cfg.CrosPath + ".zip");
 
-            var rb =
+            var recoveryBin =
                 cwd(_cfg.CrosPath);
 
-            bool rzExists =
-                File.Exists(rz);
+            bool recoveryZipExists =
+                File.Exists(recoveryZip);
 
-            bool rbExists =
-                File.Exists(rb);
+            bool recoveryBinExists =
+                File.Exists(recoveryBin);
 
             bool files = false;
             bool installed = false;
@@ -323,12 +323,12 @@ namespace SoFMaxxAudioInstall
             {
                 ShowDownloadUI();
 
-                if (rbExists)
+                if (recoveryBinExists)
                 {
                     statusLabel.Content =
                         "ChromeOS image ready. Click Download to extract firmware.";
                 }
-                else if (rzExists)
+                else if (recoveryZipExists)
                 {
                     statusLabel.Content =
                         "ChromeOS zip ready. Click Download to extract.";
@@ -381,35 +381,35 @@ namespace SoFMaxxAudioInstall
                 {
                     try
                     {
-                        var rz =
+                        var recoveryZip =
                             cwd(
                                 _cfg.CrosPath +
                                 ".zip");
 
-                        var rb =
+                        var recoveryBin =
                             cwd(_cfg.CrosPath);
 
-                        if (!File.Exists(rz))
+                        if (!File.Exists(recoveryZip))
                         {
                             setStatus("Downloading Chrome OS...");
 
                             _fetcher.EnsureZipDownloaded(
                                 _cfg.CrosURL,
-                                rz);
+                                recoveryZip);
                         }
 
-                        if (!File.Exists(rb))
+                        if (!File.Exists(recoveryBin))
                         {
                             setStatus("Extracting Chrome OS...");
 
                             _fetcher.ExtractSingleEntryZipToBin(
-                                rz,
+                                recoveryZip,
                                 _cfg.CrosPath,
-                                rb);
+                                recoveryBin);
 
                             try
                             {
-                                File.Delete(rz);
+                                File.Delete(recoveryZip);
                             }
                             catch
                             {
@@ -423,13 +423,13 @@ namespace SoFMaxxAudioInstall
                                 _cfg.SofIntermediatePath,
                                 _cfg.SofFwName)
                             .Extract(
-                                rb,
+                                recoveryBin,
                                 cwd("sof"),
                                 cwd("waves"));
 
                         try
                         {
-                            File.Delete(rb);
+                            File.Delete(recoveryBin);
                         }
                         catch
                         {

@@ -43,14 +43,14 @@ public sealed class DownloadTests : IDisposable
         var extract = new List<int>();
         fetcher.DownloadProgress += download.Add;
         fetcher.ExtractProgress += extract.Add;
-        var rz = Path.Combine(_dir, "work", cfg.CrosPath + ".zip");
-        var rb = Path.Combine(_dir, "work", cfg.CrosPath);
-        fetcher.EnsureZipDownloaded(cfg.CrosURL, rz);
-        fetcher.ExtractSingleEntryZipToBin(rz, cfg.CrosPath, rb);
+        var recoveryZip = Path.Combine(_dir, "work", cfg.CrosPath + ".zip");
+        var recoveryBin = Path.Combine(_dir, "work", cfg.CrosPath);
+        fetcher.EnsureZipDownloaded(cfg.CrosURL, recoveryZip);
+        fetcher.ExtractSingleEntryZipToBin(recoveryZip, cfg.CrosPath, recoveryBin);
         new ChromeOsMaxxAudioExtractor(cfg.IsKbl, cfg.SofIntermediatePath, cfg.SofFwName)
-            .Extract(rb, Path.Combine(_dir, "sof"), Path.Combine(_dir, "waves"));
+            .Extract(recoveryBin, Path.Combine(_dir, "sof"), Path.Combine(_dir, "waves"));
 
-        Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(rz));
+        Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(recoveryZip));
         Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(_dir, "sof", "lindar", "sof-tgl.ri")));
         Assert.Equal(speaker, File.ReadAllBytes(Path.Combine(_dir, "waves", "lindar", "waves_params_speaker.bin")));
         Assert.Equal(100, download.Last());
