@@ -242,7 +242,7 @@ namespace SoFMaxxAudioInstall
                 string speaker =
                     _detector.GetSpeaker();
 
-                string launchermodelname =
+                string mappedSmbios =
                     _detector.MapSmbios(
                         _cfg.Smbios);
 
@@ -250,13 +250,13 @@ namespace SoFMaxxAudioInstall
                     cwd(
                         Path.Combine(
                             "waves",
-                            launchermodelname));
+                            mappedSmbios));
 
                 var p2 =
                     cwd(
                         Path.Combine(
                             "waves",
-                            launchermodelname +
+                            mappedSmbios +
                             "." +
                             speaker));
 
@@ -495,7 +495,7 @@ namespace SoFMaxxAudioInstall
                 string speaker =
                     _detector.GetSpeaker();
 
-                string launchermodelname =
+                string mappedSmbios =
                     _detector.MapSmbios(
                         _cfg.Smbios);
 
@@ -505,7 +505,7 @@ namespace SoFMaxxAudioInstall
                 _installer.Install(
                     _cfg,
                     speaker,
-                    launchermodelname);
+                    mappedSmbios);
 
                 statusLabel.Content =
                     "Installed. Restart Windows Audio to apply changes.";
