@@ -246,13 +246,13 @@ namespace SoFMaxxAudioInstall
                     _detector.MapSmbios(
                         _cfg.Smbios);
 
-                var p1 =
+                var wavesRoot =
                     cwd(
                         Path.Combine(
                             "waves",
                             mappedSmbios));
 
-                var p2 =
+                var wavesSpk =
                     cwd(
                         Path.Combine(
                             "waves",
@@ -260,18 +260,18 @@ namespace SoFMaxxAudioInstall
                             "." +
                             speaker));
 
-                string f1 =
+                string wavesRootParams =
                     Path.Combine(
-                        p1,
+                        wavesRoot,
                         "waves_params_speaker.bin");
 
-                string f2 =
+                string wavesSpkParams =
                     Path.Combine(
-                        p2,
+                        wavesSpk,
                         "waves_params_speaker.bin");
 
                 bool wavesDir =
-                    exists(f1) || exists(f2);
+                    exists(wavesRootParams) || exists(wavesSpkParams);
 
                 bool sofFile =
                     !string.IsNullOrEmpty(
