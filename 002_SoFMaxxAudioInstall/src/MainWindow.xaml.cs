@@ -24,7 +24,7 @@ namespace SoFMaxxAudioInstall
         private readonly Storyboard
             _progressBarFadeInStoryboard;
 
-        private BackgroundWorker extractZipWork;
+        private BackgroundWorker downloadWork;
 
         public MainWindow()
         {
@@ -373,10 +373,10 @@ namespace SoFMaxxAudioInstall
             _progressBarFadeInStoryboard.Stop();
             _progressBarFadeInStoryboard.Begin(mainGrid);
 
-            extractZipWork =
+            downloadWork =
                 new BackgroundWorker();
 
-            extractZipWork.DoWork +=
+            downloadWork.DoWork +=
                 (s, args) =>
                 {
                     try
@@ -441,7 +441,7 @@ namespace SoFMaxxAudioInstall
                     }
                 };
 
-            extractZipWork.RunWorkerCompleted +=
+            downloadWork.RunWorkerCompleted +=
                 (s, args) =>
                 {
                     if (args.Result is Exception ex)
@@ -478,7 +478,7 @@ namespace SoFMaxxAudioInstall
                     }
                 };
 
-            extractZipWork.RunWorkerAsync();
+            downloadWork.RunWorkerAsync();
         }
 
         private void installMaxxAudio_Click(
