@@ -37,7 +37,7 @@ namespace SoFMaxxAudioInstall
             _fetcher.DownloadProgress +=
                 p =>
                 {
-                    base.Dispatcher.BeginInvoke(
+                    Dispatcher.BeginInvoke(
                         new Action(() =>
                         {
                             progressBar.Value =
@@ -47,14 +47,13 @@ namespace SoFMaxxAudioInstall
                                 "Downloading Chrome OS... " +
                                 p +
                                 "%";
-                        }),
-                        Array.Empty<object>());
+                        }));
                 };
 
             _fetcher.ExtractProgress +=
                 p =>
                 {
-                    base.Dispatcher.BeginInvoke(
+                    Dispatcher.BeginInvoke(
                         new Action(() =>
                         {
                             progressBar.Value =
@@ -64,8 +63,7 @@ namespace SoFMaxxAudioInstall
                                 "Extracting Chrome OS... " +
                                 p +
                                 "%";
-                        }),
-                        Array.Empty<object>());
+                        }));
                 };
 
             recheckStatus();
@@ -105,7 +103,7 @@ namespace SoFMaxxAudioInstall
 
         private void setStatus(string text)
         {
-            base.Dispatcher.BeginInvoke(
+            Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
                     statusLabel.Content =
@@ -113,8 +111,7 @@ namespace SoFMaxxAudioInstall
 
                     progressBar.Value =
                         0;
-                }),
-                Array.Empty<object>());
+                }));
         }
 
         // ================================================================
