@@ -1,5 +1,4 @@
 using System.Management;
-using PlatformCfg = SoFMaxxAudioInstall.PlatformConfig;
 
 namespace SoFMaxxAudioInstall;
 
@@ -14,13 +13,13 @@ internal sealed class PlatformDetector
     const string crosURLNissa   = "https://dl.google.com/dl/edgedl/chromeos/recovery/chromeos_16433.65.0_nissa_recovery_stable-channel_NissaMPKeys-v66.bin.zip";
     const string crosPathNissa  = "chromeos_16433.65.0_nissa_recovery_stable-channel_NissaMPKeys-v66.bin";
 
-    public PlatformCfg? Detect()
+    public PlatformConfig? Detect()
     {
         var smbios = GetSmbios();
         // An empty model string is treated like an unsupported board.
         if (string.IsNullOrEmpty(smbios)) return null;
 
-        var cfg = new PlatformCfg { Smbios = smbios };
+        var cfg = new PlatformConfig { Smbios = smbios };
 
         // Order matters only if a model appears in two lists; the first match wins and Volteer is
         // checked first.
