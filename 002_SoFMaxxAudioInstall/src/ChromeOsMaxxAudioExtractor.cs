@@ -251,7 +251,7 @@ namespace SoFMaxxAudioInstall
             }
         }
 
-        private static string FsIn(string path)
+        private static string ToFsPath(string path)
         {
             if (string.IsNullOrEmpty(path))
             {
@@ -268,7 +268,7 @@ namespace SoFMaxxAudioInstall
             string srcDir,
             string dstDir)
         {
-            var src = FsIn(srcDir);
+            var src = ToFsPath(srcDir);
 
             if (!fs.DirectoryExists(src))
             {
@@ -291,7 +291,7 @@ namespace SoFMaxxAudioInstall
 
             while (stack.Count > 0)
             {
-                var current = FsIn(stack.Pop());
+                var current = ToFsPath(stack.Pop());
 
                 if (!visited.Add(current))
                 {
@@ -346,7 +346,7 @@ namespace SoFMaxxAudioInstall
                         continue;
                     }
 
-                    var childPath = FsIn(fsInfo.FullName);
+                    var childPath = ToFsPath(fsInfo.FullName);
                     bool isDir = false;
 
                     try
