@@ -33,8 +33,7 @@ namespace GenLicenseW
                 var searcher = new ManagementObjectSearcher("SELECT Manufacturer FROM Win32_BIOS");
                 foreach (var biosObj in searcher.Get())
                 {
-                    var biosMgmt = (ManagementObject)biosObj;
-                    string bios_manufacturer = (string)biosMgmt["Manufacturer"];
+                    string bios_manufacturer = (string)biosObj["Manufacturer"];
                     // Comparison is case-insensitive and every BIOS object must report coreboot,
                     // otherwise the process exits before the window is used.
                     if (bios_manufacturer.ToLower() != "coreboot")
