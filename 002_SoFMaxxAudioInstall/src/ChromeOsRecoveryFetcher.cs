@@ -30,14 +30,12 @@ namespace SoFMaxxAudioInstall
                         TimeSpan.FromMinutes(10)
                 };
 
-            var client =
+            return
                 new HttpClient(handler)
                 {
                     Timeout =
                         Timeout.InfiniteTimeSpan
                 };
-
-            return client;
         }
 
         public string EnsureZipDownloaded(
